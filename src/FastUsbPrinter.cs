@@ -638,7 +638,7 @@ namespace MelbeVo
             return int.TryParse(match.Groups[1].Value, out number) ? number : 0;
         }
 
-        private static bool QueueMatchesPort(string printerName, string port)
+        internal static bool QueueMatchesPort(string printerName, string port)
         {
             try
             {
@@ -662,7 +662,7 @@ namespace MelbeVo
             return false;
         }
 
-        private static string FindLormelinQueueForPort(string baseName, string port)
+        internal static string FindLormelinQueueForPort(string baseName, string port)
         {
             try
             {
@@ -702,7 +702,7 @@ namespace MelbeVo
             return "";
         }
 
-        private static string CleanPrinterName(string value, string fallback)
+        internal static string CleanPrinterName(string value, string fallback)
         {
             // Null or whitespace falls back to the default name, and anything else is trimmed.
             value = (value ?? "").Trim();
