@@ -144,7 +144,7 @@ namespace MelbeVo.Tests
                 });
                 return found != null;
             }, "no dialog opened");
-            Wait(() => Call(() => !dialog.Modal), "the dialog stayed open");
+            Wait(() => !dialog.Modal, "the dialog stayed open");
             return found;
         }
 
