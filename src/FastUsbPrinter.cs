@@ -638,7 +638,7 @@ namespace MelbeVo
             return int.TryParse(match.Groups[1].Value, out number) ? number : 0;
         }
 
-        internal static bool QueueMatchesPort(string printerName, string port)
+        private static bool QueueMatchesPort(string printerName, string port)
         {
             try
             {

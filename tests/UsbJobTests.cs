@@ -12,14 +12,24 @@ namespace MelbeVo.Tests
         }
 
         [Fact]
-        public void ScanListsThePluggedPrinter()
+        public void RescanAndChoosingUsbListThePluggedPrinters()
         {
-            Host.PlugUsb("USB001", "Lormelin POS-80");
             using (Window window = new Window())
             {
                 ComboBox ports = window.Get<ComboBox>("usbPortCombo");
+                Host.PlugUsb("USB001", "Lormelin POS-80");
+                window.Click("usbRefreshButton");
+                window.WaitIdle();
                 Assert.Equal(new[] { "USB001 - Lormelin POS-80" }, window.Call(() => ports.Items.Cast<object>().Select(item => item.ToString()).ToArray()));
                 Assert.Equal("USB001", window.Get<string>("cachedUsbPort"));
+
+                window.Click("lanCard");
+                window.WaitIdle();
+                Host.Reset();
+                window.Click("usbCard");
+                window.WaitIdle();
+                Assert.Equal(0, window.Call(() => ports.Items.Count));
+                Assert.Equal("Chưa thấy máy in USB. Kiểm tra dây, bật máy rồi Quét lại.", window.Call(() => window.Get<Label>("ipStatusLabel").Text));
             }
         }
 
