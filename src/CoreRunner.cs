@@ -66,7 +66,8 @@ namespace MelbeVo
             {
                 foreach (string value in setting.Split(','))
                 {
-                    if (value.Trim().Length > 0 && !prefixes.Contains(value.Trim())) prefixes.Add(value.Trim());
+                    string prefix = value.Trim();
+                    if (prefix.Length > 0 && !prefixes.Contains(prefix)) prefixes.Add(prefix);
                 }
                 return prefixes;
             }
