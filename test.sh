@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build tests -nologo -v q
-rm -rf build/host-test
+rm -rf build/host-test build/test-results.xml
 export WINDOWS_STANDIN_DIR=$PWD/build/host-test
 export XDG_DESKTOP_DIR=$WINDOWS_STANDIN_DIR/Desktop
 source stubs/env.sh

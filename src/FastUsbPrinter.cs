@@ -229,13 +229,6 @@ namespace MelbeVo
 
         private static string ResolveUsbPort(string knownPort)
         {
-            // A well-formed USBnnn port is returned as given, upper-cased, without checking that a
-            // device is present.
-            if (Regex.IsMatch(knownPort ?? "", @"^USB\d+$", RegexOptions.IgnoreCase))
-            {
-                return knownPort.Trim().ToUpperInvariant();
-            }
-
             System.Collections.Generic.List<UsbChoice> choices = GetUsbChoices();
             if (choices.Count == 0)
             {

@@ -420,7 +420,7 @@ namespace MelbeVo {
             // controls must not be touched from the pool thread.
             ThreadPool.QueueUserWorkItem(delegate {
                 CoreResult result = CoreRunner.Run("ScanLan", selectedModel, "LAN", "", "", selectedPrinterName, false);
-                BeginInvoke((MethodInvoker)delegate {
+                BeginInvokeIfOpen(delegate {
                     SetBusy(false, null);
                     ipCombo.Items.Clear();
                     if (result.Ok) {
@@ -481,7 +481,7 @@ namespace MelbeVo {
                 string message;
                 string port;
                 bool ok = FastUsbPrinter.TryPrintTest(selectedModel, knownPort, selectedPrinterName, out message, out port);
-                BeginInvoke((MethodInvoker)delegate {
+                BeginInvokeIfOpen(delegate {
                     SetBusy(false, null);
                     if (ok) {
                         cachedUsbPort = port;
@@ -526,7 +526,7 @@ namespace MelbeVo {
             string selectedPrinterName = CurrentPrinterName();
             ThreadPool.QueueUserWorkItem(delegate {
                 CoreResult result = FastLanInstaller.Install(selectedModel, selectedIp, selectedPrinterName);
-                BeginInvoke((MethodInvoker)delegate {
+                BeginInvokeIfOpen(delegate {
                     SetBusy(false, null);
                     CompleteInstallResult(result);
                 });
@@ -555,7 +555,7 @@ namespace MelbeVo {
                     selectedPort = port;
                     result = FastUsbInstaller.Install(selectedModel, selectedPort, selectedPrinterName);
                 }
-                BeginInvoke((MethodInvoker)delegate {
+                BeginInvokeIfOpen(delegate {
                     SetBusy(false, null);
                     if (result.Ok) {
                         if (!string.IsNullOrWhiteSpace(selectedPort)) {
@@ -608,11 +608,22 @@ namespace MelbeVo {
             string printerName = CurrentPrinterName();
             ThreadPool.QueueUserWorkItem(delegate {
                 CoreResult result = CoreRunner.Run(action, selectedModel, selectedConnection, ip, usbPort, printerName, selectedConnection == "USB");
-                BeginInvoke((MethodInvoker)delegate {
+                BeginInvokeIfOpen(delegate {
                     SetBusy(false, null);
                     complete(result);
                 });
             });
+        }
+
+        /// <summary>
+        /// Hands a worker's result back to the window. The window can be closed while the worker
+        /// runs, and then BeginInvoke throws and the result is dropped.
+        /// </summary>
+        void BeginInvokeIfOpen(MethodInvoker action) {
+            try {
+                BeginInvoke(action);
+            } catch (InvalidOperationException) {
+            }
         }
 
         string SelectedPrinterName() {

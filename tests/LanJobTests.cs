@@ -66,6 +66,20 @@ namespace MelbeVo.Tests
             Assert.Same(job, await Task.WhenAny(job, Task.Delay(10000)));
             Assert.Equal(new byte[] { 0x1B, 0x40 }, (await job).Take(2));
 
+            job = ReceiveJob();
+            using (Window window = new Window())
+            {
+                window.Click("lanCard");
+                window.WaitIdle();
+                window.Do(delegate
+                {
+                    window.Get<Button>("testButton").PerformClick();
+                    window.Form.Close();
+                });
+                Assert.True(window.Closed);
+            }
+            Assert.Same(job, await Task.WhenAny(job, Task.Delay(10000)));
+
             printer.Stop();
             CoreResult closed = CoreRunner.Run("TestPrint", "80", "LAN", "127.0.0.1", "", "Lormelin 80mm", false);
             Assert.False(closed.Ok);

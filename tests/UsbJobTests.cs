@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -53,6 +54,11 @@ namespace MelbeVo.Tests
                 window.Click("testButton");
                 Assert.StartsWith("Kiểm tra cổng", window.WaitDialog());
                 Assert.Equal("Đã in kiểm tra qua cổng USB001.", window.Status);
+
+                File.Delete(Path.Combine(Host.Dir, "Win32_PnPEntity.txt"));
+                window.Click("testButton");
+                Assert.StartsWith("Lỗi", window.WaitDialog());
+                Assert.StartsWith("Cổng USB001 là cổng cũ trong Windows", window.Status);
             }
             Assert.Contains("Name=Lormelin 80mm", Host.Lines("Win32_Printer").Single());
             Assert.Contains("PortName=USB001", Host.Lines("Win32_Printer").Single());
